@@ -92,7 +92,7 @@ namespace MicroEpsilon
 
 		private static List<Dictionary<string, string>> ReadSensors()
 		{
-			string sFile = Path.Combine(Path.GetDirectoryName(typeof(MEDAQLib).Assembly.Location), "sensors.txt");
+			string sFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sensors.txt");
 			return File.ReadAllLines(sFile).Where(line => line.Trim().Length > 0 && !line.StartsWith("#")).Select(ParseParameters).ToList();
 		}
 
