@@ -67,7 +67,7 @@ namespace Update_Sensor
             byte[] plainBuff;
 
             // Create a new Aes object with the specified key and IV.
-            using (SymmetricAlgorithm Aes = System.Security.Cryptography.Aes.Create())
+            using (SymmetricAlgorithm Aes = System.Security.Cryptography.Rijndael.Create())
             {
                 Aes.Key = Key;
                 Aes.IV = IV;
