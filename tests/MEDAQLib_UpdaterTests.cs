@@ -16,20 +16,22 @@ namespace Update_Sensor.Tests
 	/// </summary>
 	public class MEDAQLib_UpdaterTests
 	{
-		private static string[] FindNames(string sSensorName)
+		private static List<Sensor> Find(MEDAQLib_Updater updater, string sSensorName)
 		{
-			MEDAQLib_Updater updater = new MEDAQLib_Updater();
 			List<Sensor> sensors = new List<Sensor>();
 			Assert.True(updater.Find_Sensor(ref sensors, sSensorName), updater.Get_Error());
-			return sensors.Select(sensor => sensor.m_Name).ToArray();
+			return sensors;
+		}
+
+		private static string[] FindNames(string sSensorName)
+		{
+			return Find(new MEDAQLib_Updater(), sSensorName).Select(sensor => sensor.m_Name).ToArray();
 		}
 
 		private static MEDAQLib_Updater OpenFound(string sSensorName)
 		{
 			MEDAQLib_Updater updater = new MEDAQLib_Updater();
-			List<Sensor> sensors = new List<Sensor>();
-			Assert.True(updater.Find_Sensor(ref sensors, sSensorName), updater.Get_Error());
-			Assert.True(updater.Open(sensors[0]), updater.Get_Error());
+			Assert.True(updater.Open(Find(updater, sSensorName)[0]), updater.Get_Error());
 			return updater;
 		}
 
