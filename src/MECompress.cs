@@ -129,12 +129,15 @@ namespace Update_Sensor
                 return ReadAllBytesFromStream(mem);
             }
 
-            GZipStream decompressionStream = new GZipStream(mem, CompressionMode.Decompress);
-            byte[] decompressedValue = ReadAllBytesFromStream(decompressionStream);
+            byte[] decompressedValue;
+            using (GZipStream decompressionStream = new GZipStream(mem, CompressionMode.Decompress))
+            {
+                decompressedValue = ReadAllBytesFromStream(decompressionStream);
+            }
 
             if (decompressedValue.Length == 0)
             { // Unexpectedly GZip could not decompress the data, return the original compressed data
-                return ReadAllBytesFromStream(mem);
+                return compressedData;
             }
 
             return decompressedValue;
@@ -192,6 +195,12 @@ namespace Update_Sensor
                 }
                 else 
                 {
+                    // Too short to hold the stored hash: the file cannot be verified
+                    if (len < 32)
+                    {
+                        return new byte[0];
+                    }
+
                     // Read the stored hash
                     storedHash = new byte[32];
                     memStream.Read(storedHash, 0, 32);

@@ -67,6 +67,13 @@ namespace Update_Sensor.Tests
 		}
 
 		[Fact]
+		public void OldFormatThatIsNotZippedComesBackUnXored()
+		{
+			byte[] data = s_Firmware.Select((b, i) => (byte)(b ^ s_Password[i % s_Password.Length])).ToArray();
+			Assert.Equal(s_Firmware, s_Compress.UnCompress(data, false));
+		}
+
+		[Fact]
 		public void NewFormatPlainJsonIsReturnedAsItIs()
 		{
 			byte[] json = Encoding.UTF8.GetBytes("{\"CA_FileName\":\"ILDS26_020-085-019.bin\"}");
