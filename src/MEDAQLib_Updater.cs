@@ -58,18 +58,21 @@ namespace Update_Sensor
 			int sensorType = 0;
 			if (!CheckError(Sensor, Sensor.ExecSCmdGetInt("Get_DrvSetting", "IA_SensorType", ref sensorType)))
 			{
+				Sensor.Release();
 				return properties;
 			}
 
 			string sensorTypeName = "";
 			if (!CheckError(Sensor, Sensor.ExecSCmdGetString("Get_DrvSetting", "IA_SensorTypeName", ref sensorTypeName)))
 			{
+				Sensor.Release();
 				return properties;
 			}			
 
 			int bSupported = 0;
 			if (!CheckError(Sensor, Sensor.ExecSCmdGetInt("Get_SensorProperties", "CA_SupportedInterfaceTCPIP", ref bSupported)))
 			{
+				Sensor.Release();
 				return properties;
 			}
 			
@@ -91,6 +94,7 @@ namespace Update_Sensor
 				break;
 			}
 
+			Sensor.Release();
 			return properties;
 		}
 
@@ -139,6 +143,7 @@ namespace Update_Sensor
 				bool bLogAppend = ((int)logKey.GetValue("LogAppend", 1) != 0);
 				bool bLogFlush = ((int)logKey.GetValue("LogFlush", 0) != 0);
 				int logSplitSize = (int)logKey.GetValue("LogSplitSize", 0);
+				logKey.Close();
 				if (!CheckError(Sensor, Sensor.EnableLogging(bEnableLogging, logType, logLevel, logFile, bLogAppend, bLogFlush, logSplitSize)))
 				{
 					return false;
@@ -411,11 +416,12 @@ namespace Update_Sensor
 				return false;
 			}		
 
-			if (!CheckError(Sensor.EnableLogging(false, 0, 0, "", false, false, 0)))
+			if (!CheckError(Sensor, Sensor.EnableLogging(false, 0, 0, "", false, false, 0)))
 			{
 				return false;
 			}
 
+			Sensor.Release();
 			return true;
 		}
 
@@ -491,13 +497,14 @@ namespace Update_Sensor
 
 			// Don't try to recognize ILD1420/OptoNCDT1420, which share same serial number space
 			bool bDontRecognizeILD1420OptoNCDT1420 = (m_eSensor == ME_SENSOR.SE_OptoNCDT1420);
+			ME_SENSOR eDriver = m_eSensor;
 			if (bDontRecognizeILD1420OptoNCDT1420)
 			{
 				// OptoNCDT1420 is opened with the ILD1420_DX driver, and CP_CheckMatchingSensor is
 				// turned off below, so a matching-sensor check cannot reject the device.
-				m_eSensor = ME_SENSOR.SE_ILD1420_DX;
+				eDriver = ME_SENSOR.SE_ILD1420_DX;
 			}
-			m_Sensor = new MEDAQLib(m_eSensor);
+			m_Sensor = new MEDAQLib(eDriver);
 
 			// Enable logging if it is activated in the registry
 			RegistryKey logKey = Registry.CurrentUser.OpenSubKey("Software\\ExampleVendor\\Update_Sensor\\Logging");
@@ -510,6 +517,7 @@ namespace Update_Sensor
 				bool bLogAppend = ((int)logKey.GetValue("LogAppend", 1) != 0);
 				bool bLogFlush = ((int)logKey.GetValue("LogFlush", 0) != 0);
 				int logSplitSize = (int)logKey.GetValue("LogSplitSize", 0);
+				logKey.Close();
 				if (!CheckError(m_Sensor.EnableLogging(bEnableLogging, logType, logLevel, logFile, bLogAppend, bLogFlush, logSplitSize)))
 				{
 					return false;
@@ -670,7 +678,7 @@ namespace Update_Sensor
 			}
 			// IL2-0_V1.2-141215-FW020-SW085-Web019.him => FPGA020 / Software085 / Webpage019
 			// IL30-1 V1.11-150327-FW429-SW120-Web102.sal => FPGA429 / Software120 / Webpage102			
-			else if (parts.Length == 4 || m_eSensor == ME_SENSOR.SE_SGS_1X)
+			else if (parts.Length >= 4 || m_eSensor == ME_SENSOR.SE_SGS_1X)
 			{
 				for (int i = 0; i < parts.Length; i++)
 				{
@@ -768,11 +776,9 @@ namespace Update_Sensor
 							sArticleNumber = ""; // Parameter not available
 							break;
 
-						// This return does not set m_ErrText, so Get_Error may still show an older
-						// message.
 						default:
 							// Parameter available, but an error occured
-							return false;
+							return CheckError(err);
 					}
 					sArticleNumber = sArticleNumber.Replace("\r\n", ", ");
 					sArticleNumber = sArticleNumber.Trim();
@@ -792,7 +798,7 @@ namespace Update_Sensor
 
 						default:
 							// Parameter available, but an error occured
-							return false;
+							return CheckError(err);
 					}
 					sSerialNumber = sSerialNumber.Replace("\r\n", ", ");
 					sSerialNumber = sSerialNumber.Trim();
@@ -812,7 +818,7 @@ namespace Update_Sensor
 
 						default:
 							// Parameter available, but an error occured
-							return false;
+							return CheckError(err);
 					}
 					sOption = sOption.Replace("\r\n", ", ");
 					sOption = sOption.Trim();
