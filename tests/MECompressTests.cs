@@ -33,6 +33,11 @@ namespace Update_Sensor.Tests
 			}
 		}
 
+		private static byte[] XorWithPassword(byte[] data)
+		{
+			return data.Select((b, i) => (byte)(b ^ s_Password[i % s_Password.Length])).ToArray();
+		}
+
 		/// <summary>
 		/// HMAC-SHA256 of IV + cipher text, then the IV, then AES-CFB8 of the data, built here from
 		/// AES-ECB one byte at a time.
@@ -62,14 +67,14 @@ namespace Update_Sensor.Tests
 		[Fact]
 		public void OldFormatIsUnXoredAndUnzipped()
 		{
-			byte[] data = GZip(s_Firmware).Select((b, i) => (byte)(b ^ s_Password[i % s_Password.Length])).ToArray();
+			byte[] data = XorWithPassword(GZip(s_Firmware));
 			Assert.Equal(s_Firmware, s_Compress.UnCompress(data, false));
 		}
 
 		[Fact]
 		public void OldFormatThatIsNotZippedComesBackUnXored()
 		{
-			byte[] data = s_Firmware.Select((b, i) => (byte)(b ^ s_Password[i % s_Password.Length])).ToArray();
+			byte[] data = XorWithPassword(s_Firmware);
 			Assert.Equal(s_Firmware, s_Compress.UnCompress(data, false));
 		}
 
