@@ -449,7 +449,7 @@ namespace Update_Sensor
 			}
 
 			// false whenever m_eSensor stays SE_UNKNOWN, which Open later refuses.
-			return (int)m_eSensor != 0;
+			return m_eSensor != ME_SENSOR.SE_UNKNOWN;
 		}
 
         /// <summary>
