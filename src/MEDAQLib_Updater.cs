@@ -583,22 +583,22 @@ namespace Update_Sensor
 					return false;
 				}
 
-				string FpgaVersion = null;
-				if (!CheckError(m_Sensor.GetParameterString("CA_FirmwareVersion", ref FpgaVersion)))
+				string sFirmwareVersion = null;
+				if (!CheckError(m_Sensor.GetParameterString("CA_FirmwareVersion", ref sFirmwareVersion)))
 				{
 					return false;
 				}
 
 				// A version such as "020-085-019" gives "FW: 20; SW: 85; WP: 19". Any other form
 				// is shown as it is.
-				string[] tokens = FpgaVersion.Split('-');
+				string[] tokens = sFirmwareVersion.Split('-');
 				if (tokens.Length == 3)
 				{
 					log = "FW: " + tokens[0].TrimStart('0') + "; SW: " + tokens[1].TrimStart('0') + "; WP: " + tokens[2].TrimStart('0');
 				}
 				else
 				{
-					log = "FW: " + FpgaVersion + "; SW: " + sSoftwareVersion;
+					log = "FW: " + sFirmwareVersion + "; SW: " + sSoftwareVersion;
 				}
 
 				string sSensorTypeName = null;
@@ -611,7 +611,7 @@ namespace Update_Sensor
 				{
 					log += " (Bootloader)";
 
-					version = "Bootloader version:\t" + FpgaVersion + "\r\n";
+					version = "Bootloader version:\t" + sFirmwareVersion + "\r\n";
 					version += "Sensor is in bootloader mode, no further information is available.";
 
 					return true;
@@ -638,7 +638,7 @@ namespace Update_Sensor
 				m_Sensor.GetParameterString("SA_WebpageVersion", ref sWebpageVersion);
 				m_Sensor.GetParameterString("SA_Option", ref sOption);
 
-				version = "Article number:  \t" + sArticleNumber + "\r\nSerial number:   \t" + sSerialNumber + "\r\nSoftware version:\t" + sSoftwareVersion + "\r\nFirmware version:\t" + FpgaVersion;
+				version = "Article number:  \t" + sArticleNumber + "\r\nSerial number:   \t" + sSerialNumber + "\r\nSoftware version:\t" + sSoftwareVersion + "\r\nFirmware version:\t" + sFirmwareVersion;
 				if (sOption != null)
 				{
 					version += "\r\nOption:          \t" + sOption;
