@@ -390,11 +390,9 @@ namespace Update_Sensor
 
 				// A few sensors (e.g. thermoMETER, thermoMETER-IR, thermoMETER-EVO) provide a serial number over the query of "SA_SerialNumber"
                 string sSerialNumber = null;
-                ERR_CODE errGetSerialNumber = Sensor.GetParameterString("SA_SerialNumber", ref sSerialNumber);
-                if (errGetSerialNumber == ERR_CODE.SNMP_NOERROR)
+                if (Sensor.GetParameterString("SA_SerialNumber", ref sSerialNumber) == ERR_CODE.SNMP_NOERROR)
                 {
-					string sAddition = " (S/N " + sSerialNumber + ")";
-					foundSensor.m_Name += sAddition;
+					foundSensor.m_Name += " (S/N " + sSerialNumber + ")";
 				}
 
 				// The full parameter string of the found sensor is stored so Open can pass it to
