@@ -67,7 +67,7 @@ namespace Update_Sensor
             byte[] plainBuff;
 
             // Create a new Aes object with the specified key and IV.
-            using (SymmetricAlgorithm Aes = System.Security.Cryptography.Rijndael.Create())
+            using (SymmetricAlgorithm Aes = Rijndael.Create())
             {
                 Aes.Key = Key;
                 Aes.IV = IV;
@@ -210,8 +210,7 @@ namespace Update_Sensor
                     encryptedData = new byte[len];
                     memStream.Read(encryptedData, 0, len);
 
-                    bool verified = VerifyFile(encryptedData, storedHash, m_HMACKey);
-                    if (verified == false)
+                    if (!VerifyFile(encryptedData, storedHash, m_HMACKey))
                     {
                         return new byte[0];
                     }
@@ -223,9 +222,7 @@ namespace Update_Sensor
             }
 
             byte[] decrypted = DecryptFromBytes(isPlainText, encryptedData, m_Key, iv);
-            byte[] uncompr = UncompressFromBytes(isPlainText, decrypted);
-
-            return uncompr;
+            return UncompressFromBytes(isPlainText, decrypted);
         }
     }
 }
